@@ -105,10 +105,10 @@ namespace MetToXML
         private string WriteActionData(MetParser.MetTable.Row row)
         {
             string atype = ((MetParser.ActionType)((MetParser.MetInteger)row["AType"]).Value).ToString();
-            // A non-empty scalar value is returned as is; only tables, whose ValueAsString is
-            // empty, fall through to the type-specific unpacking.
+            // A scalar value, even an empty string, is returned as is; only tables fall through to
+            // the type-specific unpacking.
             string ADATA = row["AData"].ValueAsString();
-            if (!string.IsNullOrEmpty(ADATA))
+            if (row["AData"].TypeAsString().ToLower() != "table")
                 return ADATA;
             else if (((MetParser.MetInteger)row["AType"]).Value == (int)MetParser.ActionType.Multiple)
             {
@@ -153,8 +153,8 @@ namespace MetToXML
                 // 305419896 becomes "12345678"; this cast requires the data cell to be an integer.
                 CDATA = ((MetParser.MetInteger)row["CData"]).Value.ToString("X8");
             }
-            // An empty result means the data is a table, so only table data reaches the switch.
-            if (!string.IsNullOrEmpty(CDATA))
+            // Scalars, even empty strings, are returned as is; only table data reaches the switch.
+            if (row["CData"].TypeAsString().ToLower() != "table")
                 return CDATA;
             else
             {
