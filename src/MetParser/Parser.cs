@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -97,7 +98,7 @@ namespace MetToXML.MetParser
 
         public override void WriteXML(XmlWriter writer)
         {
-            writer.WriteElementString("double", Value.ToString());
+            writer.WriteElementString("double", Value.ToString(CultureInfo.InvariantCulture));
         }
 
         public override string TypeAsString()
@@ -107,7 +108,7 @@ namespace MetToXML.MetParser
 
         public override string ValueAsString()
         {
-            return Value.ToString();
+            return Value.ToString(CultureInfo.InvariantCulture);
         }
 
         internal override bool Parse()
@@ -115,7 +116,7 @@ namespace MetToXML.MetParser
             try
             {
                 string line = sr.ReadLine();
-                if (!double.TryParse(line, out Value))
+                if (!double.TryParse(line, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Value))
                 {
                     LastError = "Unable to parse double from: " + line;
                     return false;
@@ -313,11 +314,13 @@ namespace MetToXML.MetParser
             settings.IndentChars = "\t";
 
             // Callers must call Parse successfully first, or MainTable is null.
-            XmlWriter writer = XmlWriter.Create(outputFile, settings);
-            MainTable.WriteXML(writer);
+            using (XmlWriter writer = XmlWriter.Create(outputFile, settings))
+            {
+                MainTable.WriteXML(writer);
 
-            writer.Flush();
-            writer.Close();
+                writer.Flush();
+                writer.Close();
+            }
         }
 
         public void Print()

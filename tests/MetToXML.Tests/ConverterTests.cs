@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -84,6 +85,24 @@ namespace MetToXML.Tests
 
             Assert.Equal(new[] { "ChatMessage", "ChatCommand", "", "", "Default" }, rows[0].Elements().Select(e => e.Value));
             Assert.Equal(new[] { "Always", "SetState", "0", "Next", "Default" }, rows[1].Elements().Select(e => e.Value));
+        }
+
+        [Fact]
+        public void DoubleDataReadsAndWritesDotDecimalsInAnyCulture()
+        {
+            CultureInfo oldCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                XElement[] rows = Convert(1,
+                    "i", "7", "i", "1", "d", "1.5", "s", "Next", "s", "Default");
+
+                Assert.Equal("1.5", Field(rows[0], "Condition_x0020_Data"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = oldCulture;
+            }
         }
     }
 }
