@@ -104,7 +104,6 @@ namespace MetToXML
 
         private string WriteActionData(MetParser.MetTable.Row row)
         {
-            string atype = ((MetParser.ActionType)((MetParser.MetInteger)row["AType"]).Value).ToString();
             // A scalar value, even an empty string, is returned as is; only tables fall through to
             // the type-specific unpacking.
             string ADATA = row["AData"].ValueAsString();
@@ -137,10 +136,9 @@ namespace MetToXML
 
         private string WriteRowValue(MetParser.MetTable.Row row)
         {
-            string atypeString = row[0].ValueAsString();
             string atype = GetAType(row[0]);
 
-                return atype + "{" + row[1].ValueAsString() + "}";
+            return atype + "{" + row[1].ValueAsString() + "}";
         }
 
         private string WriteConditionData(MetParser.MetTable.Row row)
@@ -251,15 +249,12 @@ namespace MetToXML
 
         private string GetAType(MetParser.MetDataType data)
         {
-            string rettype = ((MetParser.ActionType)((MetParser.MetInteger)data).Value).ToString();
-            return rettype;
+            return ((MetParser.ActionType)((MetParser.MetInteger)data).Value).ToString();
         }
 
         private string GetCType(MetParser.MetDataType data)
         {
-            string rettype = ((MetParser.ConditionType)((MetParser.MetInteger)data).Value).ToString();
-            
-            return rettype;
+            return ((MetParser.ConditionType)((MetParser.MetInteger)data).Value).ToString();
         }
     }
 }
