@@ -158,7 +158,7 @@ namespace MetToXML
             {
                 // All, Any and Not hold a nested list of conditions and are unpacked recursively;
                 // other tables are flattened with GetValues.
-                switch (((MetParser.ConditionType)((MetParser.MetInteger)row["CType"]).Value))
+                switch (ct)
                 {
                     case MetParser.ConditionType.All:
                         return WriteMultiConditionData(row);
