@@ -161,7 +161,7 @@ namespace MetToXML.MetParser
 
         public override string ValueAsString()
         {
-            return Data.ToString();
+            return Data;
         }
 
         internal override bool Parse()
@@ -286,7 +286,7 @@ namespace MetToXML.MetParser
                     }
 
                     // Next line should say "TABLE"
-                    string tableName = sr.ReadLine();
+                    sr.ReadLine();
                     // Build table and parse into meta data class structures
                     MainTable = new MetTable(sr);
                     if(!MainTable.Parse())
